@@ -1,0 +1,65 @@
+namespace Erkennung.Gesellschaften
+{
+
+    /// <summary>
+    /// Stellt eine Datenbankanbindung für Gesellschaften Datensätze bereit
+    /// </summary>
+    public abstract class GesellschaftenRepository : IGesellschaftenRepository
+    {
+
+        /// <summary>
+        /// Die Liste der vorhandenen Gesellschaften.
+        /// </summary>
+        protected List<LGesellschaft> _Vorhandene = [];
+
+        /// <summary>
+        ///Alle verfügbaren Gesellschaften
+        /// </summary>
+        public List<LGesellschaft> Vorhandene
+        {
+            get
+            {
+                // An empty list is treated as "not loaded yet", so a source without rows triggers
+                // a fresh load on every access.
+                if (_Vorhandene.Count < 1)
+                {
+                    // The returned Task is not awaited, so with an asynchronous override the list
+                    // may still be empty or partly filled when it is returned.
+                    AlleLaden();
+                }
+                return _Vorhandene;
+
+            }
+
+        }
+
+        /// <summary>
+        /// Ermöglicht den indizierten Zugriff auf den Bestand 
+        /// </summary>
+        /// <param name="index"></param>
+        /// <returns></returns>
+        public LGesellschaft this[int index]
+        {
+            // An index outside 0..Count-1 throws from the underlying list.
+            get { return Vorhandene[index]; }
+        }
+
+        /// <summary>
+        /// Ermöglicht das Abfragen der Bestandsstärke
+        /// </summary>
+        public int Count
+        {
+            get
+            {
+                return Vorhandene.Count;
+            }
+        }
+
+        /// <summary>
+        /// Implementations must replace or fill _Vorhandene; Vorhandene relies on it being
+        /// non-empty after a load.
+        /// </summary>
+        public abstract System.Threading.Tasks.Task AlleLaden();
+
+    }
+}
