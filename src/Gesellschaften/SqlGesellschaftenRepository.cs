@@ -56,12 +56,12 @@ ORDER BY g.Name";
                 // Any NULL in Name, Suchname, Kurzbezeichnung or BaFinNummer makes GetString throw
                 // and aborts the whole load.
                 _Vorhandene.Add(new LGesellschaft(
-                    GID: ID,
+                    Id: ID,
                     Name: reader.GetString(2),
                     Kurzname: reader.GetString(4),
                     Suchname: reader.GetString(3),
-                    BaFin: reader.GetString(1),
-                    agenturen: Agenturen
+                    Bafin: reader.GetString(1),
+                    Agenturnummern: Agenturen
                 ));
             }
         }

@@ -35,21 +35,21 @@ public class Person : Base.Query
     }
 
     /// <summary></summary>
-    /// <param name="Vorname"></param>
-    /// <param name="Nachname"></param>
-    /// <param name="Geburtsdatum"></param>
-    /// <param name="Postleitzahl"></param>
-    public Person(string? Vorname, string? Nachname, DateTime? Geburtsdatum, string? Postleitzahl)
+    /// <param name="vorname"></param>
+    /// <param name="nachname"></param>
+    /// <param name="geburtsdatum"></param>
+    /// <param name="plz"></param>
+    public Person(string? vorname, string? nachname, DateTime? geburtsdatum, string? plz)
     : this()
     {
         // Names are trimmed once here, so the case-insensitive comparisons in ErkenneI see no
         // surrounding blanks.
-        this.Vorname = Vorname?.Trim();
-        this.Nachname = Nachname?.Trim();
-        this.Geburtsdatum = Geburtsdatum;
+        this.Vorname = vorname?.Trim();
+        this.Nachname = nachname?.Trim();
+        this.Geburtsdatum = geburtsdatum;
         // Only digits are kept, so "22*" becomes "22". That partial code then scores 0.4 against
         // "22087" through the two-digit prefix rule in ErkennePostleitzahl.
-        this.Postleitzahl = Postleitzahl is not null ? Postleitzahl.Filter("0123456789".ToCharArray(), BJ.Sys.StringEx.FilterMode.OnlyThese) : default;
+        this.Postleitzahl = plz is not null ? plz.Filter("0123456789".ToCharArray(), BJ.Sys.StringEx.FilterMode.OnlyThese) : default;
     }
 
     /// <summary></summary>

@@ -142,11 +142,11 @@ public class SqlVertraegeRepository : VertraegeRepository
             // Vertrag.
             if (vp == null)
             {
-                _Vorhandene.Add(new Vertrag(pnr!, g, mid, s_nr, s_gr, vn, beginn, ID: reader.GetDecimal("ID")));
+                _Vorhandene.Add(new Vertrag(pnr!, g, mid, s_nr, s_gr, vn, beginn, AnlageStamm: reader.GetDecimal("ID")));
             }
             else
             {
-                _Vorhandene.Add(new VpVertrag(pnr!, g, mid, s_nr, s_gr, vn, beginn, ID: reader.GetDecimal("ID"), vp));
+                _Vorhandene.Add(new VpVertrag(pnr!, g, mid, s_nr, s_gr, vn, beginn, AnlageStamm: reader.GetDecimal("ID"), vp));
             }
 
             count++;

@@ -28,16 +28,16 @@ namespace Erkennung.Vertraege
         /// Policenummer, Sparte and Gruppe pass through Bereinigen; the other values are stored as
         /// given.
         /// </summary>
-        public Vertrag(string? Policenummer, Gesellschaft? Gesellschaft, decimal? Mandant, string? Sparte, string? Gruppe, Person? VN, DateTime? Beginn, decimal? ID)
+        public Vertrag(string? VersicherungsscheinNr, Gesellschaft? Gesellschaft, decimal? Mandant, string? Sparte, string? Beschreibung, Person? Versicherungsnehmer, DateTime? Versicherungsbeginn, decimal? AnlageStamm)
         {
-            this.Policenummer = Bereinigen(Policenummer);
+            this.Policenummer = Bereinigen(VersicherungsscheinNr);
             this.Gesellschaft = Gesellschaft;
             this.Mandant = Mandant;
             this.Sparte = Bereinigen(Sparte);
-            this.Gruppe = Bereinigen(Gruppe);
-            this.VN = VN;
-            this.Beginn = Beginn;
-            this.ID = ID;
+            this.Gruppe = Bereinigen(Beschreibung);
+            this.VN = Versicherungsnehmer;
+            this.Beginn = Versicherungsbeginn;
+            this.ID = AnlageStamm;
         }
 
         /// <summary>

@@ -46,9 +46,9 @@ namespace Erkennung.Vertraege
             return Erkenne(VP, p);
         }
 
-        public VpVertrag(string? Policenummer, Gesellschaft? Gesellschaft, decimal? Mandant, string? Sparte, string? Gruppe, Person? VN, DateTime? Beginn, decimal? ID, Person? VP) : base(Policenummer, Gesellschaft, Mandant, Sparte, Gruppe, VN, Beginn, ID)
+        public VpVertrag(string? VersicherungsscheinNr, Gesellschaft? Gesellschaft, decimal? Mandant, string? Sparte, string? Beschreibung, Person? Versicherungsnehmer, DateTime? Versicherungsbeginn, decimal? AnlageStamm, Person? Fahrer) : base(VersicherungsscheinNr, Gesellschaft, Mandant, Sparte, Beschreibung, Versicherungsnehmer, Versicherungsbeginn, AnlageStamm)
         {
-            this.VP = VP;
+            this.VP = Fahrer;
         }
         public VpVertrag() : base()
         {
