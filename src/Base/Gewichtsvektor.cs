@@ -43,7 +43,7 @@ namespace Erkennung.Base
         public abstract void Normiere();
 
         /// <summary>
-        /// Query.Erkenne with normalisation returns 0 when this is false, before Normiere runs.
+        /// Query.Erkenne with normalisation returns 0 when this is false after Normiere.
         /// </summary>
         public bool Erkennbar
         {

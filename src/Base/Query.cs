@@ -88,13 +88,12 @@ namespace Erkennung.Base
 
             if (qec.normiere)
             {
-                // Checked before Normiere, so a vector reduced too far is rejected instead of
-                // being inflated back to full weight.
+                // Normiere reduces Restgewicht by the weight left, so the check follows it.
+                currentWeights.Normiere();
                 if (!currentWeights.Erkennbar)
                 {
                     return null;
                 }
-                currentWeights.Normiere();
             }
             return currentWeights;
         }
@@ -219,8 +218,7 @@ namespace Erkennung.Base
         /// <param name="bitmap">Das bereitgestellte Bit-Schema</param>
         internal static bool IsAllowed(char c, ulong[] bitmap)
         {
-            // The test is c < 255, so character 255 is rejected even when BuildBitmap set its bit.
-            return c < 255 && (bitmap[c >> 6] & (1UL << (c & 63))) != 0;
+            return c <= 255 && (bitmap[c >> 6] & (1UL << (c & 63))) != 0;
         }
 
         /// <summary>
@@ -507,9 +505,7 @@ namespace Erkennung.Base
         {
             if (other is Query q2 && this is Query q1)
             {
-                // The arguments are swapped relative to this/other, and since only the first query
-                // computes the comparison vector, this matters.
-                return 1f - Query.Erkenne(q2, q1, normiert); // Distanz: je geringer der Score, desto näher
+                return 1f - Query.Erkenne(q1, q2, normiert); // Distanz: je geringer der Score, desto näher
             }
             throw new InvalidOperationException($"Vergleich zwischen {other.GetType().Name} und {this.GetType().Name} nicht möglich!");
         }

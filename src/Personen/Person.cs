@@ -96,12 +96,11 @@ public class Person : Base.Query
             if (x.Equals(y, StringComparison.OrdinalIgnoreCase)) return 1f;
 
             float score = 0f;
-            if (x.Contains(y, StringComparison.OrdinalIgnoreCase) || y.Contains(x, StringComparison.OrdinalIgnoreCase)) score = 0.8f;
-            // The prefix or suffix check runs after the containment check and overwrites its 0.8
-            // with 0.6. Every prefix or suffix is also contained, so only inner containment keeps
-            // 0.8.
+            if (x.Contains(y, StringComparison.OrdinalIgnoreCase) || y.Contains(x, StringComparison.OrdinalIgnoreCase)) score = 0.6f;
+            // The prefix or suffix check runs after the containment check and raises its 0.6 to
+            // 0.8, so only inner containment keeps 0.6.
             if (x.StartsWith(y, StringComparison.OrdinalIgnoreCase) || y.StartsWith(x, StringComparison.OrdinalIgnoreCase)
-            || x.EndsWith(y, StringComparison.OrdinalIgnoreCase) || y.EndsWith(x, StringComparison.OrdinalIgnoreCase)) score = 0.6f;
+            || x.EndsWith(y, StringComparison.OrdinalIgnoreCase) || y.EndsWith(x, StringComparison.OrdinalIgnoreCase)) score = 0.8f;
 
             return Math.Max(score, MatchByDld(x, y));
         }

@@ -127,15 +127,15 @@ namespace Erkennung.Vertraege
             res.AppendLine($"Gewichte skaliert mit this: {g}");
             v.Skaliere(g);
             res.AppendLine($"Gewichte skaliert mit QBE:  {g}");
-            // If the weight left after both scalings is below MinimalesRestgewicht (0.35), the
+            g.Normiere();
+            res.AppendLine($"Gewichte normiert:          {g}");
+            // If the weight left after normalising is below MinimalesRestgewicht (0.35), the
             // result is 0 and no field scores are computed.
             if (!g.Erkennbar)
             {
                 res.AppendLine($"{g.Restgewicht} ist kleiner als das minimale Restgewicht => Ergebnis 0.");
                 return res.ToString();
             }
-            g.Normiere();
-            res.AppendLine($"Gewichte normiert:          {g}");
 
             // Repeats the field scoring of ErkenneI so each score can be printed; a change to one
             // must also be made in the other.

@@ -9,6 +9,7 @@ namespace Erkennung.Vertraege
     /// <summary>
     /// A contract that also has an insured person (VP), which is weighted and scored as well.
     /// </summary>
+    [GewichtsvektorAttribut(typeof(VpVertragsgewichte))]
     public class VpVertrag : Vertrag
     {
         public Person VP { get; set; }
@@ -69,6 +70,8 @@ namespace Erkennung.Vertraege
             Res.AppendLine("Gewichte skaliert mit this: " + Gewichte.ToString());
             v.Skaliere(Gewichte);
             Res.AppendLine("Gewichte skaliert mit QBE:  " + Gewichte.ToString());
+            Gewichte.Normiere();
+            Res.AppendLine("Gewichte normiert:          " + Gewichte.ToString());
             // The threshold is written into the text as 0.35 and must be changed along with
             // MinimalesRestgewicht.
             if (!Gewichte.Erkennbar)
@@ -76,8 +79,6 @@ namespace Erkennung.Vertraege
                 Res.AppendLine($"Restgewicht ist kleiner als 0,35 => Ergebnis 0.");
                 return Res.ToString();
             }
-            // Unlike the base trace, the weights are not normalised before the weighted sum, so
-            // that sum is built from unnormalised weights.
             VpVertragsgewichte Erkennung = new VpVertragsgewichte();
             Erkennung.Policenummer = ErkennePolicennummer(v.Policenummer);
             Res.AppendLine($"Erkennung der Policennummer = {Erkennung.Policenummer:#,##0.00}");
