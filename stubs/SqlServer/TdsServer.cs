@@ -124,8 +124,8 @@ public sealed class TdsServer : IDisposable
         {
             int n = Math.Min(Paketgroesse - 8, daten.Length - pos);
             bool letztes = pos + n >= daten.Length;
-            strom.Write([0x04, (byte)(letztes ? 1 : 0), (byte)((n + 8) >> 8), (byte)(n + 8), 0, 0, nummer++, 0]);
-            strom.Write(daten, pos, n);
+            // Kopf und Inhalt in einem Schreibvorgang, sonst hält Nagle den Inhalt bis zur Bestätigung zurück.
+            strom.Write([0x04, (byte)(letztes ? 1 : 0), (byte)((n + 8) >> 8), (byte)(n + 8), 0, 0, nummer++, 0, .. daten.AsSpan(pos, n)]);
             pos += n;
         } while (pos < daten.Length);
         strom.Flush();
