@@ -15,7 +15,7 @@ namespace SqlServerErsatz;
 public sealed class TdsServer : IDisposable
 {
     /// <summary>Format, in dem Datumswerte in SQLite stehen (vergleichbar als Text).</summary>
-    public const string Datumsformat = "yyyy-MM-dd'T'HH:mm:ss.fff";
+    const string Datumsformat = "yyyy-MM-dd'T'HH:mm:ss.fff";
 
     static readonly byte[] Kollation = [0x09, 0x04, 0xD0, 0x00, 0x34];
     const byte NVarChar = 0xE7, IntN = 0x26, NumericN = 0x6C, DecimalN = 0x6A, DateTimeN = 0x6F;
@@ -82,7 +82,7 @@ public sealed class TdsServer : IDisposable
                 {
                     case 0x12: Sende(strom, PreloginAntwort()); break;
                     case 0x10: Sende(strom, LoginAntwort()); break;
-                    case 0x01: Sende(strom, Ausfuehren(sqlite, Encoding.Unicode.GetString(daten, BitConverter.ToInt32(daten, 0), daten.Length - BitConverter.ToInt32(daten, 0)), [])); break;
+                    case 0x01: Sende(strom, Ausfuehren(sqlite, Encoding.Unicode.GetString(daten.AsSpan(BitConverter.ToInt32(daten, 0))), [])); break;
                     case 0x03: Sende(strom, Rpc(sqlite, daten)); break;
                 }
             }
@@ -301,7 +301,7 @@ public sealed class TdsServer : IDisposable
                 _ when deklariert.Contains("INT") => IntN,
                 _ => werte.FirstOrDefault() switch { long => IntN, double => NumericN, _ => NVarChar }
             };
-            byte scale = typ == NumericN ? werte.Select(v => (byte)Zahl(v).Scale).DefaultIfEmpty((byte)0).Max() : (byte)0;
+            byte scale = typ == NumericN ? werte.Select(v => (byte)Zahl(v!).Scale).DefaultIfEmpty((byte)0).Max() : (byte)0;
             return new Spalte(reader.GetName(i), typ, scale);
         }
 
@@ -313,13 +313,7 @@ public sealed class TdsServer : IDisposable
         }
     }
 
-    static decimal Zahl(object wert) => wert switch
-    {
-        decimal d => d,
-        double d => (decimal)d,
-        string s => decimal.Parse(s, CultureInfo.InvariantCulture),
-        _ => Convert.ToDecimal(wert, CultureInfo.InvariantCulture)
-    };
+    static decimal Zahl(object wert) => Convert.ToDecimal(wert, CultureInfo.InvariantCulture);
 
     /// <summary>Schreibt Tokens little-endian.</summary>
     sealed class Schreiber
