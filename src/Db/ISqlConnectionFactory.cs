@@ -5,9 +5,9 @@ namespace Erkennung.Db
     public interface ISqlConnectionFactory
     {
         /// <summary>
-        /// The certificate flag defaults to true for every caller that leaves it out.
+        /// The certificate flag defaults to false for every caller that leaves it out.
         /// </summary>
-        public SqlConnection CreateConnection(bool TrustServerCertificate = true);
+        public SqlConnection CreateConnection(bool TrustServerCertificate = false);
     }
 
 }

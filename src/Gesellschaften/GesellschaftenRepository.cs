@@ -23,9 +23,8 @@ namespace Erkennung.Gesellschaften
                 // a fresh load on every access.
                 if (_Vorhandene.Count < 1)
                 {
-                    // The returned Task is not awaited, so with an asynchronous override the list
-                    // may still be empty or partly filled when it is returned.
-                    AlleLaden();
+                    // The load is awaited on the thread pool, so the list is complete when it is returned.
+                    Task.Run(AlleLaden).GetAwaiter().GetResult();
                 }
                 return _Vorhandene;
 

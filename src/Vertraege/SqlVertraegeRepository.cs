@@ -20,6 +20,7 @@ public class SqlVertraegeRepository : VertraegeRepository
     Action<string>? progress;
     protected List<Vertrag> _Neueste;
     DateTime LatestUpdate;
+    DateTime LetzteAbfrage;
     TimeSpan UpdateInterval;
 
     public SqlVertraegeRepository(IAgenturenRepository ar, ISqlConnectionFactory ConnectionFactory, bool limit, Action<string>? progress = null, params decimal[]? Mandanten)
@@ -31,6 +32,7 @@ public class SqlVertraegeRepository : VertraegeRepository
         this.progress = progress;
         this._Neueste = [];
         LatestUpdate = DateTime.Now;
+        LetzteAbfrage = LatestUpdate;
         UpdateInterval = TimeSpan.FromMinutes(5);
     }
 
@@ -103,7 +105,8 @@ public class SqlVertraegeRepository : VertraegeRepository
         while (reader.Read())
         {
             // erst einmal Ausführen und TotalCount lesen - mit COUNT(*) OVER() - SO KANN MAN IN EINEM DURCHGANG DIE ANZAHL MISST!
-            if (total == -1) { total = reader.GetInt32("TotalCount"); }
+            // COUNT(*) OVER() zählt vor dem TOP, also höchstens 1500 bei limit
+            if (total == -1) { total = limit ? Math.Min(reader.GetInt32("TotalCount"), 1500) : reader.GetInt32("TotalCount"); }
 
             decimal gid = reader.GetDecimal("GID");
 
@@ -158,7 +161,7 @@ public class SqlVertraegeRepository : VertraegeRepository
                 // ETA - Zeit für Rest = Durchschnitt * Anzahl verbleibend
                 double durchschn = sw.Elapsed.TotalSeconds / count;
                 double restZeit = durchschn * (total - count);
-                progress?.Invoke($"Geladen: {(count * 100.0 / total):F1}% ({count}/{total}), Rest: {TimeSpan.FromSeconds(restZeit):mm\\:ss}");
+                progress?.Invoke($"Geladen: {(count * 100.0 / total):F1}% ({count}/{total}), Rest: {(int)restZeit / 60:00}:{(int)restZeit % 60:00}");
             }
         }
     }
@@ -201,7 +204,7 @@ public class SqlVertraegeRepository : VertraegeRepository
     {
         // The check runs before any query, so within five minutes of construction or of the last
         // refresh the cached list is returned unchanged and no connection is opened.
-        if (LatestUpdate + UpdateInterval > DateTime.Now)
+        if (LetzteAbfrage + UpdateInterval > DateTime.Now)
         {
             return;
         }
@@ -214,22 +217,29 @@ public class SqlVertraegeRepository : VertraegeRepository
                           "  vn.ID AS VNID, LTRIM(RTRIM(vn.Vorname)) AS Vorname, LTRIM(RTRIM(vn.Name)) AS Name, vn.Geburtsdatum, kpk.Postleitzahl,\r\n" +
                           "  vp.ID AS VPID, LTRIM(RTRIM(vp.Vorname)) AS VPVorname, LTRIM(RTRIM(vp.Name)) AS VPName, vp.Geburtsdatum AS VPGeburtsdatum, kvp.Postleitzahl AS VPPlz\r\n" +
                           "FROM vertraege v\r\n" +
-                          "  INNER JOIN Produkte pr ON pr.ID = v.Produkte\r\n" +
-                          "  INNER JOIN Sparten s ON s.Nummer = pr.Sparte\r\n" +
+                          "  LEFT JOIN Produkte pr ON pr.ID = v.Produkte\r\n" +
+                          "  LEFT JOIN Sparten s ON s.Nummer = pr.Sparte\r\n" +
                           "  INNER JOIN Gesellschaften g ON g.ID = v.Gesellschaften\r\n" +
                           "LEFT JOIN ((KundenPersonen kp INNER JOIN Kunden kpk ON kpk.ID=kp.KundenID) INNER JOIN Person vn ON vn.ID = kp.PersonID) ON kp.PersonID=v.Person\r\n" +
                           "LEFT JOIN (((VertraegeVP vvp INNER JOIN Person vp on vvp.VPID=vp.ID) INNER JOIN KundenPersonen kp2 ON kp2.PersonID=vvp.VPID) INNER JOIN Kunden kvp ON kvp.ID = kp2.KundenID) ON vvp.VID=v.ID\r\n" +
-                          "WHERE v.Updatedatum > @dt";
+                          "WHERE v.Updatedatum > @dt AND v.Policenummer IS NOT NULL";
 
         cmd.Parameters.AddWithValue("@dt", LatestUpdate);
+        if (Mandanten is not null && Mandanten.Length > 0)
+        {
+            cmd.CommandText += " AND v.Mandanten IN (" + string.Join(",", Mandanten.Select((m, i) => "@m" + i)) + ")";
+            for (int i = 0; i < Mandanten.Length; i++) { cmd.Parameters.AddWithValue("@m" + i, Mandanten[i]); }
+        }
 
         // Cache for LGesellschaften and Personen as we likely see mostly the same after updates have been found
         Dictionary<decimal, LGesellschaft> gesellschaftenCache = new();
         Dictionary<decimal, Person> personenCache = new();
 
+        DateTime? Serverzeit = null;
         using var rd = cmd.ExecuteReader();
         while (rd.Read())
         {
+            Serverzeit = (DateTime)rd["LatestUpdate"];
             // Column index 2 is v.Gesellschaften in the SELECT list; reordering the selected
             // columns changes what this reads.
             var gesNr = rd.GetDecimal(2);
@@ -272,10 +282,10 @@ public class SqlVertraegeRepository : VertraegeRepository
             _Neueste.Add(vertrag);
         }
         GetAgenturen(ref gesellschaftenCache);
-        // The timestamp is taken after the rows are read, so a contract changed while the query
-        // ran can carry an Updatedatum earlier than this value and will not be picked up by the
-        // next refresh.
-        LatestUpdate = DateTime.Now;
+        // The next refresh starts from the server time at which this query began; without rows
+        // it starts from the same point again.
+        LatestUpdate = Serverzeit ?? LatestUpdate;
+        LetzteAbfrage = DateTime.Now;
     }
 
     private static string? GetStringOrNull(string name, SqlDataReader reader)
@@ -321,7 +331,7 @@ public class SqlVertraegeRepository : VertraegeRepository
 
         foreach (var g in gesellschaftenCache.Values)
         {
-            g.Agenturnummern = dictAgenturen[g.ID].ToArray();
+            g.Agenturnummern = dictAgenturen[g.ID].Select(a => Base.Query.Bereinigen(a)).Where(a => !string.IsNullOrEmpty(a)).ToArray();
         }
     }
 

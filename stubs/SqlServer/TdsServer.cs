@@ -65,7 +65,8 @@ public sealed class TdsServer : IDisposable
     {
         var verbindung = new SqliteConnection(sqliteVerbindung);
         verbindung.Open();
-        verbindung.CreateFunction("GETDATE", () => DateTime.Now.ToString(Datumsformat, CultureInfo.InvariantCulture));
+        // Wie bei SQL Server einmal je Anweisung ausgewertet.
+        verbindung.CreateFunction("GETDATE", () => DateTime.Now.ToString(Datumsformat, CultureInfo.InvariantCulture), isDeterministic: true);
         return verbindung;
     }
 
@@ -286,7 +287,7 @@ public sealed class TdsServer : IDisposable
         return w.ToArray();
     }
 
-    /// <summary>Eine Ergebnisspalte mit ihrem TDS-Typ: nach dem deklarierten Typ, sonst nach den Werten.</summary>
+    /// <summary>Eine Ergebnisspalte mit ihrem TDS-Typ: nach dem deklarierten Typ, sonst nach den Werten (Text im Datumsformat, etwa GETDATE(), als datetime).</summary>
     sealed record Spalte(string Name, byte Typ, byte Scale)
     {
         public static Spalte Aus(SqliteDataReader reader, int i, List<object?[]> zeilen)
@@ -299,7 +300,13 @@ public sealed class TdsServer : IDisposable
                 _ when deklariert.Contains("DATE") || deklariert.Contains("TIME") => DateTimeN,
                 _ when deklariert.Contains("CHAR") || deklariert.Contains("TEXT") => NVarChar,
                 _ when deklariert.Contains("INT") => IntN,
-                _ => werte.FirstOrDefault() switch { long => IntN, double => NumericN, _ => NVarChar }
+                _ => werte.FirstOrDefault() switch
+                {
+                    long => IntN,
+                    double => NumericN,
+                    string t when DateTime.TryParseExact(t, Datumsformat, CultureInfo.InvariantCulture, DateTimeStyles.None, out _) => DateTimeN,
+                    _ => NVarChar
+                }
             };
             byte scale = typ == NumericN ? werte.Select(v => (byte)Zahl(v!).Scale).DefaultIfEmpty((byte)0).Max() : (byte)0;
             return new Spalte(reader.GetName(i), typ, scale);

@@ -1,4 +1,5 @@
 using System.Reflection;
+using Erkennung.Db;
 using Erkennung.Gesellschaften;
 using Erkennung.Vertraege;
 using Microsoft.Data.SqlClient;
@@ -50,6 +51,10 @@ public class SqlRepositoryTests : IDisposable
         Assert.Equal("B2", repo[0].Bafin);
         Assert.Equal(["1103806", "302300123"], repo[0].Agenturnummern!);
         Assert.Empty(repo[1].Agenturnummern!);
+
+        // Ohne await lädt der erste Zugriff vollständig, ohne das Zertifikat blind zu vertrauen.
+        Assert.Equal(3, new SqlGesellschaftenRepository(new SqlAgenturenRepository(db.Factory), db.Factory).Count);
+        Assert.False(new SqlConnectionStringBuilder(((ISqlConnectionFactory)db.Factory).CreateConnection().ConnectionString).TrustServerCertificate);
     }
 
     [Fact]
@@ -92,12 +97,12 @@ public class SqlRepositoryTests : IDisposable
         Assert.Equal(1500, begrenzt.Count);
         Assert.Equal(1501m, begrenzt[0].ID);
         Assert.Equal(15, meldungen.Count);
-        Assert.Contains("(101/1501)", meldungen[1]);
+        Assert.Contains("(101/1500)", meldungen[1]);
         Assert.Equal(1501, new SqlVertraegeRepository(new SqlAgenturenRepository(db.Factory), db.Factory, false).Count);
     }
 
-    static void ZurueckDatieren(SqlVertraegeRepository repo, DateTime zeitpunkt) =>
-        typeof(SqlVertraegeRepository).GetField("LatestUpdate", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(repo, zeitpunkt);
+    static void ZurueckDatieren(SqlVertraegeRepository repo, string feld = "LetzteAbfrage") =>
+        typeof(SqlVertraegeRepository).GetField(feld, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(repo, DateTime.Now.AddMinutes(-10));
 
     [Fact]
     public void Neueste_NachDemIntervallNurGeaenderteJeEinmal()
@@ -109,18 +114,36 @@ public class SqlRepositoryTests : IDisposable
         db.Vertrag(5, "VP-Signal-445", 2, 2, 12, DateTime.Now, 11, 12);
         Assert.Empty(repo.Neueste);
 
-        ZurueckDatieren(repo, DateTime.Now.AddMinutes(-10));
+        ZurueckDatieren(repo, "LatestUpdate");
+        ZurueckDatieren(repo);
         var neueste = repo.Neueste;
         Assert.Equal([4m, 5m], neueste.Select(v => v.ID!.Value).Order().ToArray());
         var vp = Assert.IsType<VpVertrag>(neueste.Single(v => v.ID == 5));
         Assert.Equal(2m, vp.Mandant);
         Assert.Equal("Krause", vp.VN!.Nachname);
-        Assert.Contains("72.00106189", neueste.Single(v => v.ID == 4).Gesellschaft!.Agenturnummern!);
-        Assert.Equal(["1103806", "30/230/0123"], vp.Gesellschaft!.Agenturnummern!);
+        Assert.Equal(["7200106189"], neueste.Single(v => v.ID == 4).Gesellschaft!.Agenturnummern!);
+        Assert.Equal(["1103806", "302300123"], vp.Gesellschaft!.Agenturnummern!);
 
         // Innerhalb des Intervalls bleibt die Liste, wie sie ist.
         db.Vertrag(6, "P6", 1, 1, 10, DateTime.Now);
         Assert.Equal(2, repo.Neueste.Count);
+    }
+
+    [Fact]
+    public void Neueste_NurGegebeneMandanten_MitPolicenummer_AuchMitFruehererZeit()
+    {
+        Bestand();
+        var repo = new SqlVertraegeRepository(new SqlAgenturenRepository(db.Factory), db.Factory, false, null, 1, 2);
+        ZurueckDatieren(repo, "LatestUpdate");
+        ZurueckDatieren(repo);
+        Assert.Empty(repo.Neueste);
+
+        // Vertrag 4 wurde vor dem Ende der letzten Abfrage geändert, aber erst danach sichtbar.
+        db.Vertrag(4, "P4", 1, 1, 10, DateTime.Now.AddMinutes(-1));
+        db.Vertrag(5, "P5", 1, 3, 10, DateTime.Now);
+        db.Ausfuehren("INSERT INTO Vertraege (ID, Gesellschaften, Mandanten, Updatedatum) VALUES (6, 1, 1, @p0)", DateTime.Now);
+        ZurueckDatieren(repo);
+        Assert.Equal([4m], repo.Neueste.Select(v => v.ID!.Value));
     }
 
     [Fact]
