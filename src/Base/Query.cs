@@ -67,7 +67,7 @@ namespace Erkennung.Base
         /// </summary>
         /// <param name="qec">Kontext mit beiden Queries, gemeinsamer Basis und Normierungswunsch</param>
         /// <returns>Ein initialisierter Gewichtsvektor oder null wenn nicht normierbar.</returns>
-        private static Gewichtsvektor? FetchAndSkalliereGewichte(ref QueryErkennungContext qec)
+        private static Gewichtsvektor? FetchAndSkaliereGewichte(ref QueryErkennungContext qec)
         {
             //---------------------------------
             //1) Prüfe, ob gemeinsame Basis übergeben wurde
@@ -175,7 +175,7 @@ namespace Erkennung.Base
                 return InputNormalized;
 
             // Neues String-Array mit allokierten Char-Buffer
-            return string.Create<string>(keep, InputNormalized, (span, src) =>
+            return string.Create(keep, InputNormalized, (span, src) =>
             {
                 int idx = 0;
                 for (var i = 0; i < src.Length; i++)
@@ -310,7 +310,7 @@ namespace Erkennung.Base
             var d = (USE_UKKONEN) ? BJ.Sys.StringEx.ukkonen(eigenerAspekt, vorhandenerAspekt, 1000) : BJ.Sys.StringEx.dld(eigenerAspekt, vorhandenerAspekt);
             // Example: distance 1 over 4 characters gives 0.75; a distance above max would give a
             // negative value.
-            return 1f - ((float)d / (float)max);
+            return 1f - ((float)d / max);
         }
 
         /// <summary>
@@ -367,7 +367,7 @@ namespace Erkennung.Base
             context.commonBase = GetCommonBaseCached(context.q1.GetType(), context.q2.GetType());
 
 
-            Gewichtsvektor? currentWeights = FetchAndSkalliereGewichte(ref context);
+            Gewichtsvektor? currentWeights = FetchAndSkaliereGewichte(ref context);
             // Only reachable with normalisation: an unrecognisable weight vector scores 0.
             if (currentWeights == null) return 0;
 
@@ -503,9 +503,9 @@ namespace Erkennung.Base
         /// <returns></returns>
         public double Distance(IItem other, bool normiert)
         {
-            if (other is Query q2 && this is Query q1)
+            if (other is Query q2)
             {
-                return 1f - Query.Erkenne(q1, q2, normiert); // Distanz: je geringer der Score, desto näher
+                return 1f - Erkenne(this, q2, normiert); // Distanz: je geringer der Score, desto näher
             }
             throw new InvalidOperationException($"Vergleich zwischen {other.GetType().Name} und {this.GetType().Name} nicht möglich!");
         }
@@ -621,7 +621,7 @@ namespace Erkennung.Base
                 }
                 else if (keep == InputNormalized.Length)
                 {
-                    parts.Add($"Alle Zeichen sind erlaubt → Eingabe bleibt unverändert");
+                    parts.Add("Alle Zeichen sind erlaubt → Eingabe bleibt unverändert");
                     reconstructed = InputNormalized;
                 }
                 else
