@@ -50,8 +50,8 @@ public abstract class Gesellschaft(string Name, string? Bafin, string?[]? Agentu
     {
         // An equal Bafin number or any shared agency number counts as a full hit of 1. The name
         // gets a graded distance score.
-        if (q is not Gesellschaft gegen) throw new InvalidOperationException($"Gesellschaften können nur andere Gesellschaften erkennen.");
-        Gesellschaftsgewichte result = new()
+        if (q is not Gesellschaft gegen) throw new InvalidOperationException("Gesellschaften können nur andere Gesellschaften erkennen.");
+        return new Gesellschaftsgewichte()
         {
             Bafin = this.Bafin is not null && this.Bafin.Equals(gegen.Bafin, StringComparison.InvariantCultureIgnoreCase) ? 1f : 0f,
             Agenturnummern =
@@ -60,14 +60,13 @@ public abstract class Gesellschaft(string Name, string? Bafin, string?[]? Agentu
                 && Agenturnummern.Intersect(gegen.Agenturnummern).Any() ? 1f : 0f,
             Name = Base.Query.MatchByDld(this.Name, gegen.Name)
         };
-        return result;
     }
 
     /// <summary></summary>
     /// <param name="g"></param>
     public override void Skaliere(Base.IGewichte g)
     {
-        if (g is not Gesellschaftsgewichte gewichte) throw new InvalidOperationException($"Gesellschaften können nur Gesellschaftsgewichte skalieren.");
+        if (g is not Gesellschaftsgewichte gewichte) throw new InvalidOperationException("Gesellschaften können nur Gesellschaftsgewichte skalieren.");
 
         if (string.IsNullOrEmpty(this.Name)) gewichte.Name = 0f;
         // Only a null Bafin drops its weight; an empty string still carries weight but can never
@@ -114,8 +113,7 @@ public abstract class Gesellschaft(string Name, string? Bafin, string?[]? Agentu
             Gesellschaftsgewichte gegengewichte = (Vergleichsergebnis as Gesellschaftsgewichte)!;
             // A full Bafin or agency hit decides the match outright at 1, whatever the name score
             // is.
-            bool sich = gegengewichte.Bafin == 1f || gegengewichte.Agenturnummern == 1f;
-            if (sich) return 1f;
+            if (gegengewichte.Bafin == 1f || gegengewichte.Agenturnummern == 1f) return 1f;
             return
                 this.Name * gegengewichte.Name
               + this.Bafin * gegengewichte.Bafin

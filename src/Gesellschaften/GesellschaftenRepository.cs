@@ -58,7 +58,7 @@ namespace Erkennung.Gesellschaften
         /// Implementations must replace or fill _Vorhandene; Vorhandene relies on it being
         /// non-empty after a load.
         /// </summary>
-        public abstract System.Threading.Tasks.Task AlleLaden();
+        public abstract Task AlleLaden();
 
     }
 }

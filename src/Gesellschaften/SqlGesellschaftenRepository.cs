@@ -49,8 +49,7 @@ ORDER BY g.Name";
                 decimal ID = reader.GetDecimal(0);
                 // A lookup returns an empty sequence for an unknown key, so an insurer without
                 // agencies gets an empty array, not null.
-                var lookupResult = AgenturenByGID[ID];
-                var Agenturen = lookupResult.Select(a => a.Nummer).ToArray();
+                var Agenturen = AgenturenByGID[ID].Select(a => a.Nummer).ToArray();
 
 
                 // Any NULL in Name, Suchname, Kurzbezeichnung or BaFinNummer makes GetString throw

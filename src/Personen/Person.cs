@@ -107,16 +107,15 @@ public class Person : Base.Query
 
         // Comparing against any other query type is treated as a caller error, not as a zero
         // score.
-        if (q is not Person other) throw new InvalidOperationException($"Personen können nur andere Personen erkennen");
+        if (q is not Person other) throw new InvalidOperationException("Personen können nur andere Personen erkennen");
 
-        Personengewichte result = new()
+        return new Personengewichte()
         {
             Geburtsdatum = ErkenneGeburtsdatum(other.Geburtsdatum),
             Postleitzahl = ErkennePostleitzahl(other.Postleitzahl),
             Name = NameAehnlichkeit(this.Nachname, other.Nachname),
             Vorname = NameAehnlichkeit(this.Vorname, other.Vorname),
         };
-        return result;
     }
 
     /// <summary></summary>
@@ -125,7 +124,7 @@ public class Person : Base.Query
     {
         // Fields empty on this side get weight 0, so Normiere spreads the full weight over the
         // fields that are present.
-        if (g is not Personengewichte gewichte) throw new InvalidOperationException($"Personen können nur Personen skalieren!");
+        if (g is not Personengewichte gewichte) throw new InvalidOperationException("Personen können nur Personen skalieren!");
         if (string.IsNullOrEmpty(this.Nachname)) gewichte.Name = 0f;
         if (string.IsNullOrEmpty(this.Vorname)) gewichte.Vorname = 0f;
         if (!this.Geburtsdatum.HasValue) gewichte.Geburtsdatum = 0f;
