@@ -281,7 +281,7 @@ public class SqlVertraegeRepository : VertraegeRepository
             _Neueste.RemoveAll(x => x.ID == vertrag.ID);
             _Neueste.Add(vertrag);
         }
-        GetAgenturen(ref gesellschaftenCache);
+        GetAgenturen(gesellschaftenCache);
         // The next refresh starts from the server time at which this query began; without rows
         // it starts from the same point again.
         LatestUpdate = Serverzeit ?? LatestUpdate;
@@ -303,7 +303,7 @@ public class SqlVertraegeRepository : VertraegeRepository
         return reader.IsDBNull(name) ? null : reader.GetDecimal(name);
     }
 
-    void GetAgenturen(ref Dictionary<decimal, LGesellschaft> gesellschaftenCache) 
+    void GetAgenturen(Dictionary<decimal, LGesellschaft> gesellschaftenCache) 
     {
         // we will find Agenturnummer per Gesellschaft here...
         if (!gesellschaftenCache.Any()) { return; }

@@ -96,8 +96,8 @@ namespace Erkennung.Vertraege
             }
             var g = new Vertragsgewichte();
             g.Policenummer = ErkennePolicennummer(v.Policenummer);
-            g.Sparte = Sparte is not null && Sparte.Equals(v.Sparte, StringComparison.InvariantCultureIgnoreCase) == true ? 1 : 0;
-            g.Gruppe = Gruppe is not null && Gruppe.Equals(v.Gruppe, StringComparison.InvariantCultureIgnoreCase) == true ? 1 : 0;
+            g.Sparte = Sparte is not null && Sparte.Equals(v.Sparte, StringComparison.InvariantCultureIgnoreCase) ? 1 : 0;
+            g.Gruppe = Gruppe is not null && Gruppe.Equals(v.Gruppe, StringComparison.InvariantCultureIgnoreCase) ? 1 : 0;
             g.Beginn = Beginn is not null && v.Beginn is not null && Beginn.Value.Ticks.Equals(v.Beginn.Value.Ticks) ? 1 : 0;
             g.Mandant = Mandant is not null && Mandant.Equals(v.Mandant) ? 1: 0;
             g.VN = ErkenneVN(v.VN);
@@ -141,8 +141,8 @@ namespace Erkennung.Vertraege
             // must also be made in the other.
             var erk = new Vertragsgewichte();
             erk.Policenummer = ErkennePolicennummer(v.Policenummer);
-            erk.Sparte = Sparte is not null && Sparte.Equals(v.Sparte, StringComparison.InvariantCultureIgnoreCase) == true ? 1 : 0;
-            erk.Gruppe = Gruppe is not null && Gruppe.Equals(v.Gruppe, StringComparison.InvariantCultureIgnoreCase) == true ? 1 : 0;
+            erk.Sparte = Sparte is not null && Sparte.Equals(v.Sparte, StringComparison.InvariantCultureIgnoreCase) ? 1 : 0;
+            erk.Gruppe = Gruppe is not null && Gruppe.Equals(v.Gruppe, StringComparison.InvariantCultureIgnoreCase) ? 1 : 0;
             erk.Beginn = Beginn is not null && v.Beginn is not null && Beginn.Value.Ticks.Equals(v.Beginn.Value.Ticks) ? 1 : 0;
             erk.Mandant = Mandant is not null && Mandant.Equals(v.Mandant) ? 1 : 0;
             erk.VN = ErkenneVN(v.VN);

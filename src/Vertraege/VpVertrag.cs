@@ -28,10 +28,9 @@ namespace Erkennung.Vertraege
         }
         protected override Gewichtsvektor ErkenneI(Query q)
         {
-            var Grundgewichte = base.ErkenneI(q);
             // Copies the base scores into a vector with a VP field. VP is only scored against
             // another VpVertrag; otherwise it keeps its default of 0.13.
-            VpVertragsgewichte Res = new((Vertragsgewichte)Grundgewichte);
+            VpVertragsgewichte Res = new((Vertragsgewichte)base.ErkenneI(q));
             if (q is VpVertrag v)
             {
                 Res.VP = ErkenneVP(v.VP);
@@ -76,15 +75,15 @@ namespace Erkennung.Vertraege
             // MinimalesRestgewicht.
             if (!Gewichte.Erkennbar)
             {
-                Res.AppendLine($"Restgewicht ist kleiner als 0,35 => Ergebnis 0.");
+                Res.AppendLine("Restgewicht ist kleiner als 0,35 => Ergebnis 0.");
                 return Res.ToString();
             }
             VpVertragsgewichte Erkennung = new VpVertragsgewichte();
             Erkennung.Policenummer = ErkennePolicennummer(v.Policenummer);
             Res.AppendLine($"Erkennung der Policennummer = {Erkennung.Policenummer:#,##0.00}");
-            Erkennung.Sparte = Sparte is not null && Sparte.Equals(v.Sparte, StringComparison.InvariantCultureIgnoreCase) == true ? 1 : 0;
+            Erkennung.Sparte = Sparte is not null && Sparte.Equals(v.Sparte, StringComparison.InvariantCultureIgnoreCase) ? 1 : 0;
             Res.AppendLine($"Erkennung der Sparte = {Erkennung.Sparte:#,##0.00} ");
-            Erkennung.Gruppe = Gruppe is not null && Gruppe.Equals(v.Gruppe, StringComparison.InvariantCultureIgnoreCase) == true ? 1 : 0;
+            Erkennung.Gruppe = Gruppe is not null && Gruppe.Equals(v.Gruppe, StringComparison.InvariantCultureIgnoreCase) ? 1 : 0;
             Res.AppendLine($"Erkennung der Gruppe = {Erkennung.Gruppe:#,##0.00} ");
             Erkennung.Beginn = Beginn.HasValue && v.Beginn.HasValue && Beginn.Value.Ticks.Equals(v.Beginn.Value.Ticks) ? 1 : 0;
             Res.AppendLine($"Erkennung des Beginns = {Erkennung.Beginn:#,##0.00} ");
